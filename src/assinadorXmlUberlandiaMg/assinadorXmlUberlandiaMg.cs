@@ -15,7 +15,7 @@ namespace assinadorXmlUberlandiaMg
 		{
 
 			Log.WriteLine(xmlDoc.OuterXml.ToString());
-			CustomSignedXml signedXml = new CustomSignedXml();
+			CustomSignedXml signedXml = new CustomSignedXml(xmlDoc);
 
 			nfsecomum.Log.WriteLine("Declarou CustomSignedXml");
 
@@ -37,6 +37,12 @@ namespace assinadorXmlUberlandiaMg
 				FunGenericas.SetaAtributoIdNaTag(ref elemento, AttributoId, elementosAssinar);
 			else
 				FunGenericas.RemoveAtributoIdNaTag(ref elemento, AttributoId);
+
+			Reference reference = new Reference("#" + elementosAssinar);
+			reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+			reference.AddTransform(new XmlDsigC14NTransform());
+			signedXml.AddReference(reference);
+			nfsecomum.Log.WriteLine("signedXml.AddReference(reference);");
 
 			signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
 			nfsecomum.Log.WriteLine("SignedInfo.CanonicalizationMethod");
@@ -73,7 +79,7 @@ namespace assinadorXmlUberlandiaMg
 			var referenceXml = xmlDoc.GetElementsByTagName(elementosAssinar);
 			var node = referenceXml[0].ParentNode;
 			var importNode = (XmlElement)xmlDoc.ImportNode(signedElement, true);
-			node.InsertBefore(importNode.RemoveChild(importNode.ChildNodes[1]), node.ChildNodes[1]);
+			node.InsertBefore(importNode, node.ChildNodes[1]);
 			xmlDoc.Save("assinado.xml");
 			nfsecomum.Log.WriteLine("xmlDoc.Save(assinado.xml)");
 

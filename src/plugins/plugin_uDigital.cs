@@ -580,7 +580,7 @@ namespace plugins
 		{
 			ServicePointManager.Expect100Continue = false;
 
-			ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 			HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
 			
 			if (url.ToLower().StartsWith("https"))
@@ -1685,7 +1685,7 @@ namespace plugins
             // MONTAR NOTA //
 			String compNfse = "";
 
-			String VERIFICANNFSE = Funcoes.FunGenericas.VerificaNumeroNfseParam(cnpj, nlNumero[0].InnerText);
+			String VERIFICANNFSE = VerificaNumeroNfseParam(cnpj, nlNumero[0].InnerText);
 			String RECIBO = "2";
 
 			if (emissao.Length < 12)
@@ -1745,7 +1745,7 @@ namespace plugins
 		// MONTA COMPLEMENTO DE RETORNO DE CANCELAMENTO
 		private string MontaRetCancelamento(string respPrefeitura, BeltaroCancelarNfseEnvio envio)
 		{
-			String nro = Funcoes.FunGenericas.retornaNumeroNfse(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
+			String nro = retornaNumeroNfse(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
 			var cnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
 			String dataCancel = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
