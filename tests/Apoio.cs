@@ -1,9 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using nfsetipos;
+using stubs;
 using Xunit;
 
 // OS TESTES GRAVAM integrador_nfse.xml E O LOG NO MESMO DIRETORIO: UM DE CADA VEZ
@@ -32,6 +35,17 @@ namespace tests
 				"<empresa><cnpj>" + COM_PARAMETROS + "</cnpj><naoEnviarTomador>sim</naoEnviarTomador><dataCompetenciaPrimeiroDiaDoMes>SIM</dataCompetenciaPrimeiroDiaDoMes>" +
 				"<enviaResponsavelRetencao>sim</enviaResponsavelRetencao><EnviarSubitens>sim</EnviarSubitens><numeroNotaPrefeitura>s</numeroNotaPrefeitura></empresa>" +
 				"<empresa><cnpj>" + SEM_PARAMETROS + "</cnpj><Timeout>120</Timeout></empresa></empresas>");
+		}
+
+		// STAND-IN DO WEB SERVICE NUMA PORTA LIVRE DE LOOPBACK
+		public static string IniciaServico()
+		{
+			TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
+			livre.Start();
+			int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
+			livre.Stop();
+			new ServicoNfse().Inicia(porta);
+			return "http://127.0.0.1:" + porta + "/";
 		}
 
 		public static tcCpfCnpj CpfCnpj(string cnpj)
