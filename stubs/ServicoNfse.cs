@@ -85,7 +85,7 @@ namespace stubs
 			switch (operacao)
 			{
 				case "RecepcionarLoteRpsSincrono":
-					return RecebeLote(cnpj, pedido);
+					return RecebeLote(cnpj, pedido, daEmpresa);
 				case "ConsultarLoteRps":
 					return Resposta("ConsultarLoteRpsResposta", "ListaNfse", daEmpresa.Where(n => n.Protocolo == pedido.Element(NS + "Protocolo").Value), "Protocolo não encontrado para o prestador");
 				case "ConsultarNfsePorRps":
@@ -111,11 +111,11 @@ namespace stubs
 		}
 
 		// CADA RPS DO LOTE GANHA UMA NFS-e; UM RPS JA EMITIDO RECUSA O LOTE INTEIRO
-		private XElement RecebeLote(string cnpj, XElement pedido)
+		private XElement RecebeLote(string cnpj, XElement pedido, List<Nfse> daEmpresa)
 		{
 			List<XElement> declaracoes = pedido.Descendants(NS + "InfDeclaracaoPrestacaoServico").ToList();
 
-			if (declaracoes.Any(d => notas.Any(n => n.Cnpj == cnpj && ChaveRps(n.Declaracao) == ChaveRps(d))))
+			if (declaracoes.Any(d => daEmpresa.Any(n => ChaveRps(n.Declaracao) == ChaveRps(d))))
 				return Mensagem("EnviarLoteRpsSincronoResposta", "E10", "RPS já informado");
 
 			string protocolo = (++lotes).ToString();
