@@ -149,6 +149,7 @@ namespace stubs
 			return DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 		}
 
+		// OptanteSimplesNacional NA RESPOSTA: 1 QUANDO O RPS VEIO COM 1, SENAO 0
 		private static XElement Resposta(string raiz, string lista, IEnumerable<Nfse> encontradas, string naoEncontrada)
 		{
 			List<XElement> comps = encontradas.Select(n => new XElement(NS + "CompNfse",
@@ -161,7 +162,7 @@ namespace stubs
 							new XElement(NS + "InfDeclaracaoPrestacaoServico",
 								new XElement(NS + "Rps", n.Declaracao.Descendants(NS + "IdentificacaoRps").First()),
 								n.Declaracao.Element(NS + "Competencia"),
-								n.Declaracao.Element(NS + "OptanteSimplesNacional"))))))).ToList();
+								new XElement(NS + "OptanteSimplesNacional", (string)n.Declaracao.Element(NS + "OptanteSimplesNacional") == "1" ? "1" : "0"))))))).ToList();
 
 			if (comps.Count == 0)
 				return Mensagem(raiz, "E4", naoEncontrada);

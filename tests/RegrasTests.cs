@@ -38,7 +38,8 @@ namespace tests
 			Assert.Equal(new[] { "tomador@exemplo.com" }, sem[1].InfDeclaracaoPrestacaoServico.TomadorServico.Contato.Items);
 			Assert.Equal(new[] { ItemsChoiceType.Email }, sem[1].InfDeclaracaoPrestacaoServico.TomadorServico.Contato.ItemsElementName);
 
-			tcInfDeclaracaoPrestacaoServico com = plugin.ConverteEnviarLoteRpsEnvio(Apoio.Lote(Apoio.COM_PARAMETROS, "1", "2")).LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
+			tcDeclaracaoPrestacaoServico[] lista = plugin.ConverteEnviarLoteRpsEnvio(Apoio.Lote(Apoio.COM_PARAMETROS, "1", "2")).LoteRps.ListaRps;
+			tcInfDeclaracaoPrestacaoServico com = lista[0].InfDeclaracaoPrestacaoServico;
 
 			Assert.Equal(new DateTime(2026, 12, 1), com.Competencia);
 			Assert.True(com.Servico.ResponsavelRetencaoSpecified);
@@ -48,6 +49,8 @@ namespace tests
 			Assert.Equal(100, subitem.ValorUnitario * subitem.Quantidade);
 			Assert.Equal(1, subitem.OpcaoItemTributavel);
 			Assert.Null(com.TomadorServico);
+			Assert.Equal("2", lista[1].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero);
+			Assert.Null(lista[1].InfDeclaracaoPrestacaoServico.TomadorServico);
 		}
 
 		[Fact]

@@ -84,6 +84,7 @@ namespace tests
 			Assert.Contains("<Situacao>4</Situacao>", resposta);
 			Assert.Contains("<InfNfse><Numero>1</Numero>", resposta);
 			Assert.Contains("<IdentificacaoRps><Numero>7</Numero><Serie>A</Serie>", resposta);
+			Assert.Contains("<OptanteSimplesNacional>2</OptanteSimplesNacional>", resposta);
 
 			resposta = ConsultaLote("99");
 			Assert.Contains("<Situacao>3</Situacao>", resposta);
@@ -120,7 +121,7 @@ namespace tests
 			EnviaLote("5");
 
 			Assert.Contains("<RetCancelamento><NfseCancelamento versao=\"2.04\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>1</Numero>", Cancela("202600000000001"));
-			Assert.Contains("<Codigo>99</Codigo><Mensagem>nota não encontrado na base de dados da prefeitura</Mensagem>", Cancela("202600000000001"));
+			Assert.Contains("<Codigo>E79</Codigo><Mensagem>NFS-e não encontrada ou já cancelada</Mensagem>", Cancela("202600000000001"));
 		}
 	}
 }

@@ -562,7 +562,7 @@ namespace plugins
                 }
                 else
                 {
-                    StrResposta = montaMensagemRetorno(StrResposta, "");
+                    StrResposta = montaMensagemRetorno(xmlOut[0].InnerText, "");
 
                     resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"" + NAMESPACE + "\">" +
                         "<ListaMensagemRetorno>" + StrResposta + "</ListaMensagemRetorno></CancelarNfseResposta>";
@@ -818,7 +818,7 @@ namespace plugins
                 String TomRazSoc = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[iItem].InfDeclaracaoPrestacaoServico.Tomador.RazaoSocial;
 
                 if (naoEnviarTomador.Equals("sim", StringComparison.OrdinalIgnoreCase) && String.IsNullOrEmpty(TomRazSoc))
-                    return enviarLoteRpsEnvioDes;
+                    continue;
 
 
                 destino.TomadorServico = new nfse_uDigital.tcDadosTomador();
