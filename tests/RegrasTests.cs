@@ -22,6 +22,10 @@ namespace tests
 			lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Servico.ExigibilidadeISS = 7;
 			lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Tomador.Contato.Telefone = null;
 			lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[2].InfDeclaracaoPrestacaoServico.Servico.ExigibilidadeISS = 3;
+			// TOMADORES DO EXTERIOR: COM E SEM CODIGO DO PAIS
+			lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf = "EX";
+			lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[2].InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf = "ex";
+			lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[2].InfDeclaracaoPrestacaoServico.Servico.CodigoPais = "249";
 			tcDeclaracaoPrestacaoServico[] sem = plugin.ConverteEnviarLoteRpsEnvio(lote).LoteRps.ListaRps;
 			tcInfDeclaracaoPrestacaoServico primeiro = sem[0].InfDeclaracaoPrestacaoServico;
 
@@ -37,6 +41,8 @@ namespace tests
 			Assert.Equal(new[] { ItemsChoiceType.Telefone, ItemsChoiceType.Email }, primeiro.TomadorServico.Contato.ItemsElementName);
 			Assert.Equal(new[] { "tomador@exemplo.com" }, sem[1].InfDeclaracaoPrestacaoServico.TomadorServico.Contato.Items);
 			Assert.Equal(new[] { ItemsChoiceType.Email }, sem[1].InfDeclaracaoPrestacaoServico.TomadorServico.Contato.ItemsElementName);
+			Assert.Null(Assert.IsType<tcEnderecoExterior>(sem[1].InfDeclaracaoPrestacaoServico.TomadorServico.Item).CodigoPais);
+			Assert.Equal("249", Assert.IsType<tcEnderecoExterior>(sem[2].InfDeclaracaoPrestacaoServico.TomadorServico.Item).CodigoPais);
 
 			tcDeclaracaoPrestacaoServico[] lista = plugin.ConverteEnviarLoteRpsEnvio(Apoio.Lote(Apoio.COM_PARAMETROS, "1", "2")).LoteRps.ListaRps;
 			tcInfDeclaracaoPrestacaoServico com = lista[0].InfDeclaracaoPrestacaoServico;
@@ -76,6 +82,10 @@ namespace tests
 			nfse_uDigital.tcInfPedidoCancelamento pedido = plugin.ConverteCancelarNfseEnvio(cancelamento).Pedido.InfPedidoCancelamento;
 			Assert.Equal("15", pedido.IdentificacaoNfse.Numero);
 			Assert.Equal("ID_PEDIDO_CANCELAMENTO_15", pedido.Id);
+			nfse.Numero = "15";
+			Assert.Equal("15", plugin.ConverteCancelarNfseEnvio(cancelamento).Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
+			nfse.Numero = "1234567";
+			Assert.Equal("1234567", plugin.ConverteCancelarNfseEnvio(cancelamento).Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
 
 			nfsetipos.BeltaroConsultarNfseEnvio consulta = new nfsetipos.BeltaroConsultarNfseEnvio { ConsultarNfseFaixaEnvio = new nfsetipos.ConsultarNfseFaixaEnvio { Prestador = Apoio.Prestador(Apoio.SEM_PARAMETROS), Faixa = new nfsetipos.tcFaixaNfse { NumeroNfseFinal = "202600000000015" } } };
 			Assert.Equal("15", plugin.ConverteConsultarNfseEnvio(consulta).Item);

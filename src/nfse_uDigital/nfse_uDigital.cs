@@ -333,6 +333,7 @@ namespace nfse_uDigital
 		public string Cep;
 	}
 
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
 	public class tcEnderecoExterior
 	{
 		public string CodigoPais;
@@ -354,8 +355,9 @@ namespace nfse_uDigital
 	{
 		public tcIdentificacaoPessoaEmpresa IdentificacaoTomador;
 		public string RazaoSocial;
-		[XmlElement("Endereco")]
-		public tcEndereco Item;
+		[XmlElement("Endereco", typeof(tcEndereco))]
+		[XmlElement("EnderecoExterior", typeof(tcEnderecoExterior))]
+		public object Item;
 		public tcContato Contato;
 	}
 

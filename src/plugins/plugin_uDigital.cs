@@ -90,7 +90,7 @@ namespace plugins
 				var xmlOut = xmlDocRead.GetElementsByTagName("outputXML", "*");
 				var xmlDocReadOutput = new XmlDocument();
 
-				if (xmlOut.Count < 0)
+				if (xmlOut.Count == 0)
 					throw new Exception("Tag conteúdo vazia");
 
 
@@ -549,7 +549,7 @@ namespace plugins
 
 				var xmlOut = xmlDocRead1.GetElementsByTagName("outputXML", "*");
 
-				if (xmlOut.Count < 0)
+				if (xmlOut.Count == 0)
 					throw new Exception("Tag conteúdo vazia");
 
 				xmlDocRead.LoadXml(xmlOut[0].InnerText);
@@ -851,7 +851,8 @@ namespace plugins
 							serDes.CodigoPais = serOrig.CodigoPais;
 
 						nfse_uDigital.tcEnderecoExterior desENDEXT = new nfse_uDigital.tcEnderecoExterior();
-						desENDEXT.CodigoPais = serOrig.CodigoPais.ToString().Trim();
+						desENDEXT.CodigoPais = serOrig.CodigoPais?.ToString().Trim();
+						desTOM.Item = desENDEXT;
 					}
 					else
 					{
@@ -1173,7 +1174,7 @@ namespace plugins
 			consultarNfseRpsEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal;
 
 			string Num = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
-			String numero = Num.Substring(4);
+			String numero = retornaNumeroNfse(Num);
 			Num = numero.TrimStart('0');
 
 			consultarNfseRpsEnvioObj.Pedido.InfPedidoCancelamento.Id = "ID_PEDIDO_CANCELAMENTO_" + Num;
