@@ -270,13 +270,13 @@ namespace plugins
 		{
 			Log.WriteLine("plugin_uDigital BeltaroConsultarNfseRps " + VERSAO);
 
-			nfse_uDigital.ConsultarNfseRpsEnvio consultarLoteRpsEnvioDes;  //estrutura do arquivo ENVIO
-			consultarLoteRpsEnvioDes = ConverteConsultarNfseRpsEnvio(envio);
+			nfse_uDigital.ConsultarNfseRpsEnvio consultarNfseRpsEnvioDes;  //estrutura do arquivo ENVIO
+			consultarNfseRpsEnvioDes = ConverteConsultarNfseRpsEnvio(envio);
 
 			Stream fs1 = new MemoryStream(512000);
 
-			XmlSerializer x1 = new XmlSerializer(consultarLoteRpsEnvioDes.GetType());
-			x1.Serialize(fs1, consultarLoteRpsEnvioDes);
+			XmlSerializer x1 = new XmlSerializer(consultarNfseRpsEnvioDes.GetType());
+			x1.Serialize(fs1, consultarNfseRpsEnvioDes);
 			fs1.Seek(0, SeekOrigin.Begin);
 			byte[] bt = new byte[fs1.Length];
 			fs1.Read(bt, 0, (int)fs1.Length);
@@ -692,7 +692,7 @@ namespace plugins
 				// Verifica se pega o primeiro dia do mes como competencia
 				if (bPrimeiroDiaDoMes.Equals("sim", StringComparison.OrdinalIgnoreCase))
 				{
-					var dataAjustada = ObterPrimerioDiaDoMes(origem.Competencia);
+					var dataAjustada = ObterPrimeiroDiaDoMes(origem.Competencia);
 
 					// Atribui o primeiro dia do mes a competencia
 					destino.Competencia = dataAjustada;
@@ -928,8 +928,8 @@ namespace plugins
 
 			dest.Rps = new nfse_uDigital.tcInfRps();
 
-			nfse_uDigital.tcInfRps estrutu = dest.Rps;
-			nfsetipos.tcInfRps estrutu2 = orige.Rps;
+			nfse_uDigital.tcInfRps enRpsDes = dest.Rps;
+			nfsetipos.tcInfRps enRpsOrig = orige.Rps;
 
 			dest.Competencia = orige.Competencia;
 			dest.Servico = new nfse_uDigital.tcDadosServico();
@@ -937,18 +937,18 @@ namespace plugins
 			nfse_uDigital.tcDadosServico des = dest.Servico;
 			nfsetipos.tcDadosServico ori = orige.Servico;
 
-			estrutu.Id = estrutu2.Id;
+			enRpsDes.Id = enRpsOrig.Id;
 
-			estrutu.IdentificacaoRps = new nfse_uDigital.tcIdentificacaoRps();
-			int valornumero = Convert.ToInt32(estrutu2.IdentificacaoRps.Numero.Trim());
-			estrutu.IdentificacaoRps.Numero = valornumero.ToString();
-			estrutu.IdentificacaoRps.Serie = estrutu2.IdentificacaoRps.Serie;
-			estrutu.IdentificacaoRps.Tipo = estrutu2.IdentificacaoRps.Tipo;
-			estrutu.DataEmissao = estrutu2.DataEmissao;
-			estrutu.Status = estrutu2.Status;
-			estrutu.RpsSubstituido = null;
+			enRpsDes.IdentificacaoRps = new nfse_uDigital.tcIdentificacaoRps();
+			int valornumero = Convert.ToInt32(enRpsOrig.IdentificacaoRps.Numero.Trim());
+			enRpsDes.IdentificacaoRps.Numero = valornumero.ToString();
+			enRpsDes.IdentificacaoRps.Serie = enRpsOrig.IdentificacaoRps.Serie;
+			enRpsDes.IdentificacaoRps.Tipo = enRpsOrig.IdentificacaoRps.Tipo;
+			enRpsDes.DataEmissao = enRpsOrig.DataEmissao;
+			enRpsDes.Status = enRpsOrig.Status;
+			enRpsDes.RpsSubstituido = null;
 
-			dest.Id = estrutu2.Id;
+			dest.Id = enRpsOrig.Id;
 			dest.RegimeEspecialTributacaoSpecified = orige.RegimeEspecialTributacaoSpecified;
 			dest.RegimeEspecialTributacao = orige.RegimeEspecialTributacao;
 			dest.OptanteSimplesNacional = orige.OptanteSimplesNacional;
@@ -1162,28 +1162,28 @@ namespace plugins
 		// CONVERTE CancelarNfseEnvio
 		public nfse_uDigital.CancelarNfseEnvio ConverteCancelarNfseEnvio(BeltaroCancelarNfseEnvio orig)
 		{
-			nfse_uDigital.CancelarNfseEnvio consultarNfseRpsEnvioObj = new nfse_uDigital.CancelarNfseEnvio();
-			consultarNfseRpsEnvioObj.Pedido = new nfse_uDigital.tcPedidoCancelamento();
-			consultarNfseRpsEnvioObj.Pedido.InfPedidoCancelamento = new nfse_uDigital.tcInfPedidoCancelamento();
-			consultarNfseRpsEnvioObj.Pedido.InfPedidoCancelamento.Id = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.Id;
+			nfse_uDigital.CancelarNfseEnvio cancelarNfseEnvioObj = new nfse_uDigital.CancelarNfseEnvio();
+			cancelarNfseEnvioObj.Pedido = new nfse_uDigital.tcPedidoCancelamento();
+			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento = new nfse_uDigital.tcInfPedidoCancelamento();
+			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.Id = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.Id;
 
-			consultarNfseRpsEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse = new nfse_uDigital.tcIdentificacaoNfse();
-			consultarNfseRpsEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new nfse_uDigital.tcCpfCnpj();
-			consultarNfseRpsEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = (nfse_uDigital.ItemChoiceType)(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? 0 : 1);
-			consultarNfseRpsEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
-			consultarNfseRpsEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal;
+			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse = new nfse_uDigital.tcIdentificacaoNfse();
+			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new nfse_uDigital.tcCpfCnpj();
+			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = (nfse_uDigital.ItemChoiceType)(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? 0 : 1);
+			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
+			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal;
 
 			string Num = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
 			String numero = retornaNumeroNfse(Num);
 			Num = numero.TrimStart('0');
 
-			consultarNfseRpsEnvioObj.Pedido.InfPedidoCancelamento.Id = "ID_PEDIDO_CANCELAMENTO_" + Num;
-			consultarNfseRpsEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = Num;
+			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.Id = "ID_PEDIDO_CANCELAMENTO_" + Num;
+			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = Num;
 
-			consultarNfseRpsEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio;
-			consultarNfseRpsEnvioObj.Pedido.InfPedidoCancelamento.CodigoCancelamento = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.CodigoCancelamento;
+			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio;
+			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.CodigoCancelamento = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.CodigoCancelamento;
 
-			return consultarNfseRpsEnvioObj;
+			return cancelarNfseEnvioObj;
 		}
 
 
@@ -1883,7 +1883,7 @@ namespace plugins
 			return char.ToLower(str[0]) + str.Substring(1);
 		}
 
-		private DateTime ObterPrimerioDiaDoMes(DateTime data)
+		private DateTime ObterPrimeiroDiaDoMes(DateTime data)
 		{
 			DateTime dataRetorno = new DateTime(data.Year, data.Month, 1);
 			return dataRetorno;
