@@ -191,7 +191,7 @@ namespace plugins
 				StrResposta = StrResposta.Replace("&lt;", "<").Replace("&gt;", ">");
 				iInicio = StrResposta.IndexOf("<ConsultarLoteRpsResposta");
 				StrResposta = StrResposta.Substring(iInicio);
-				iFim = StrResposta.LastIndexOf((char)60 + "/ConsultarLoteRpsResposta>") + 27;
+				iFim = StrResposta.LastIndexOf("</ConsultarLoteRpsResposta>") + 27;
 				StrResposta = StrResposta.Substring(0, iFim);
 
 				Log.WriteLine("RESPOSTA TRATADA\r\n" + StrResposta);
@@ -302,7 +302,7 @@ namespace plugins
 				StrResposta = StrResposta.Replace("&lt;", "<").Replace("&gt;", ">");
 				iInicio = StrResposta.IndexOf("<ConsultarNfseRpsResposta");
 				StrResposta = StrResposta.Substring(iInicio);
-				iFim = StrResposta.LastIndexOf((char)60 + "/ConsultarNfseRpsResposta>") + 27;
+				iFim = StrResposta.LastIndexOf("</ConsultarNfseRpsResposta>") + 27;
 				StrResposta = StrResposta.Substring(0, iFim);
 				Log.WriteLine("RESPOSTA TRATADA\r\n" + StrResposta);
 			}
