@@ -665,7 +665,7 @@ namespace plugins
 
 			enviarLoteRpsEnvioDes.LoteRps.Prestador = new nfse_uDigital.tcIdentificacaoPessoaEmpresa();
 			enviarLoteRpsEnvioDes.LoteRps.Prestador.CpfCnpj = new nfse_uDigital.tcCpfCnpj();
-			enviarLoteRpsEnvioDes.LoteRps.Prestador.CpfCnpj.ItemElementName = (nfse_uDigital.ItemChoiceType)(orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? 0 : 1);
+			enviarLoteRpsEnvioDes.LoteRps.Prestador.CpfCnpj.ItemElementName = orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? nfse_uDigital.ItemChoiceType.Cpf : nfse_uDigital.ItemChoiceType.Cnpj;
 			enviarLoteRpsEnvioDes.LoteRps.Prestador.CpfCnpj.Item = orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
 			enviarLoteRpsEnvioDes.LoteRps.Prestador.InscricaoMunicipal = orig.EnviarLoteRpsEnvio.LoteRps.InscricaoMunicipal;
 
@@ -801,7 +801,7 @@ namespace plugins
 
 				destino.Prestador = new nfse_uDigital.tcIdentificacaoPessoaEmpresa();
 				destino.Prestador.CpfCnpj = new nfse_uDigital.tcCpfCnpj();
-				destino.Prestador.CpfCnpj.ItemElementName = (nfse_uDigital.ItemChoiceType)(origem.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? 0 : 1);
+				destino.Prestador.CpfCnpj.ItemElementName = origem.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? nfse_uDigital.ItemChoiceType.Cpf : nfse_uDigital.ItemChoiceType.Cnpj;
 				destino.Prestador.CpfCnpj.Item = origem.Prestador.CpfCnpj.Item;
 				destino.Prestador.InscricaoMunicipal = origem.Prestador.InscricaoMunicipal;
 
@@ -833,7 +833,7 @@ namespace plugins
 					if (origTOM.IdentificacaoTomador.CpfCnpj != null)
 					{
 						desTOM.IdentificacaoTomador.CpfCnpj = new nfse_uDigital.tcCpfCnpj();
-						desTOM.IdentificacaoTomador.CpfCnpj.ItemElementName = (nfse_uDigital.ItemChoiceType)(origTOM.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? 0 : 1);
+						desTOM.IdentificacaoTomador.CpfCnpj.ItemElementName = origTOM.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? nfse_uDigital.ItemChoiceType.Cpf : nfse_uDigital.ItemChoiceType.Cnpj;
 						desTOM.IdentificacaoTomador.CpfCnpj.Item = origTOM.IdentificacaoTomador.CpfCnpj.Item;
 					}
 					
@@ -1007,7 +1007,7 @@ namespace plugins
 			// Tag prestador da nota
 			dest.Prestador = new nfse_uDigital.tcIdentificacaoPessoaEmpresa();
 			dest.Prestador.CpfCnpj = new nfse_uDigital.tcCpfCnpj();
-			dest.Prestador.CpfCnpj.ItemElementName = (nfse_uDigital.ItemChoiceType)(orige.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? 0 : 1);
+			dest.Prestador.CpfCnpj.ItemElementName = orige.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? nfse_uDigital.ItemChoiceType.Cpf : nfse_uDigital.ItemChoiceType.Cnpj;
 			dest.Prestador.CpfCnpj.Item = orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
 			dest.Prestador.InscricaoMunicipal = orig.EnviarLoteRpsEnvio.LoteRps.InscricaoMunicipal;
 
@@ -1022,7 +1022,7 @@ namespace plugins
 				if (sub_orige.IdentificacaoTomador.CpfCnpj != null)
 				{
 					sub_dest.IdentificacaoTomador.CpfCnpj = new nfse_uDigital.tcCpfCnpj();
-					sub_dest.IdentificacaoTomador.CpfCnpj.ItemElementName = (nfse_uDigital.ItemChoiceType)(sub_orige.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? 0 : 1);
+					sub_dest.IdentificacaoTomador.CpfCnpj.ItemElementName = sub_orige.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? nfse_uDigital.ItemChoiceType.Cpf : nfse_uDigital.ItemChoiceType.Cnpj;
 					sub_dest.IdentificacaoTomador.CpfCnpj.Item = sub_orige.IdentificacaoTomador.CpfCnpj.Item;
 				}
 				sub_dest.IdentificacaoTomador.InscricaoMunicipal = sub_orige.IdentificacaoTomador.InscricaoMunicipal;
@@ -1116,7 +1116,7 @@ namespace plugins
 					nfse_uDigital.ConsultarNfseServicoPrestadoEnvio consultarNfseEnvioObj = new nfse_uDigital.ConsultarNfseServicoPrestadoEnvio();
                     consultarNfseEnvioObj.Prestador = new nfse_uDigital.tcIdentificacaoPessoaEmpresa();
                     consultarNfseEnvioObj.Prestador.CpfCnpj = new nfse_uDigital.tcCpfCnpj();
-                    consultarNfseEnvioObj.Prestador.CpfCnpj.ItemElementName = (nfse_uDigital.ItemChoiceType)(orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? 0 : 1);
+                    consultarNfseEnvioObj.Prestador.CpfCnpj.ItemElementName = orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? nfse_uDigital.ItemChoiceType.Cpf : nfse_uDigital.ItemChoiceType.Cnpj;
                     consultarNfseEnvioObj.Prestador.CpfCnpj.Item = orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item;
                     consultarNfseEnvioObj.Prestador.InscricaoMunicipal = orig.ConsultarNfseFaixaEnvio.Prestador.InscricaoMunicipal;
                     consultarNfseEnvioObj.Item = FormataNumero(orig.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseFinal);
@@ -1132,7 +1132,7 @@ namespace plugins
 
 			consultarLoteRpsEnvioObj.Prestador = new nfse_uDigital.tcIdentificacaoPessoaEmpresa();
 			consultarLoteRpsEnvioObj.Prestador.CpfCnpj = new nfse_uDigital.tcCpfCnpj();
-			consultarLoteRpsEnvioObj.Prestador.CpfCnpj.ItemElementName = (nfse_uDigital.ItemChoiceType)(orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? 0 : 1);
+			consultarLoteRpsEnvioObj.Prestador.CpfCnpj.ItemElementName = orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? nfse_uDigital.ItemChoiceType.Cpf : nfse_uDigital.ItemChoiceType.Cnpj;
 			consultarLoteRpsEnvioObj.Prestador.CpfCnpj.Item = orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item;
 			consultarLoteRpsEnvioObj.Prestador.InscricaoMunicipal = orig.ConsultarLoteRpsEnvio.Prestador.InscricaoMunicipal;
 			consultarLoteRpsEnvioObj.Protocolo = orig.ConsultarLoteRpsEnvio.Protocolo;
@@ -1147,7 +1147,7 @@ namespace plugins
 
 			consultarNfseRpsEnvioObj.Prestador = new nfse_uDigital.tcIdentificacaoPessoaEmpresa();
 			consultarNfseRpsEnvioObj.Prestador.CpfCnpj = new nfse_uDigital.tcCpfCnpj();
-			consultarNfseRpsEnvioObj.Prestador.CpfCnpj.ItemElementName = (nfse_uDigital.ItemChoiceType)(orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? 0 : 1);
+			consultarNfseRpsEnvioObj.Prestador.CpfCnpj.ItemElementName = orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? nfse_uDigital.ItemChoiceType.Cpf : nfse_uDigital.ItemChoiceType.Cnpj;
 			consultarNfseRpsEnvioObj.Prestador.CpfCnpj.Item = orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item;
 			consultarNfseRpsEnvioObj.Prestador.InscricaoMunicipal = orig.ConsultarNfseRpsEnvio.Prestador.InscricaoMunicipal;
 			
@@ -1169,7 +1169,7 @@ namespace plugins
 
 			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse = new nfse_uDigital.tcIdentificacaoNfse();
 			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new nfse_uDigital.tcCpfCnpj();
-			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = (nfse_uDigital.ItemChoiceType)(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? 0 : 1);
+			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? nfse_uDigital.ItemChoiceType.Cpf : nfse_uDigital.ItemChoiceType.Cnpj;
 			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
 			cancelarNfseEnvioObj.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal;
 
