@@ -14,7 +14,7 @@ namespace assinadorXmlUberlandiaMg
 		public static void AssinaXML(X509Certificate2 cert, string elementosAssinar, string AttributoId, string TagAlternativaValidacao, ref XmlDocument xmlDoc)
 		{
 
-			Log.WriteLine(xmlDoc.OuterXml.ToString());
+			Log.WriteLine(xmlDoc.OuterXml);
 			CustomSignedXml signedXml = new CustomSignedXml(xmlDoc);
 
 			nfsecomum.Log.WriteLine("Declarou CustomSignedXml");

@@ -851,7 +851,7 @@ namespace plugins
 							serDes.CodigoPais = serOrig.CodigoPais;
 
 						nfse_uDigital.tcEnderecoExterior desENDEXT = new nfse_uDigital.tcEnderecoExterior();
-						desENDEXT.CodigoPais = serOrig.CodigoPais?.ToString().Trim();
+						desENDEXT.CodigoPais = serOrig.CodigoPais?.Trim();
 						desTOM.Item = desENDEXT;
 					}
 					else
@@ -1045,7 +1045,7 @@ namespace plugins
 						des.CodigoPais = ori.CodigoPais;
 
 					nfse_uDigital.tcEnderecoExterior sub_destEndExt = new nfse_uDigital.tcEnderecoExterior();
-					sub_destEndExt.CodigoPais = ori.CodigoPais.ToString().Trim();
+					sub_destEndExt.CodigoPais = ori.CodigoPais.Trim();
 				}
 				else
 				{
